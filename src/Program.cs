@@ -431,4 +431,59 @@ namespace BravaLia
             base.Dispose(disposing);
         }
     }
+
+    /// <summary>
+    /// The main window: the chat page in a WebView2 control that fills it, and the native parts
+    /// that the page asks for with web messages.
+    /// </summary>
+    internal sealed class MainForm : Form
+    {
+        private readonly WebView2 webView;
+        private readonly JavaScriptSerializer serializer = new JavaScriptSerializer();
+
+        internal MainForm()
+        {
+            Text = "Norleren";
+            Size = new Size(1100, 760);
+            webView = new WebView2();
+            webView.Dock = DockStyle.Fill;
+            Controls.Add(webView);
+        }
+
+        protected override async void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            await webView.EnsureCoreWebView2Async();
+            webView.CoreWebView2.WebMessageReceived += OnWebMessageReceived;
+            webView.CoreWebView2.Navigate(System.Configuration.ConfigurationManager.AppSettings["ServerUrl"]);
+        }
+
+        /// <summary>
+        /// Called on the UI thread when another copy of the program was started: a minimised or
+        /// hidden window comes back in its normal state and is activated.
+        /// </summary>
+        internal void RestoreFromSecondInstance()
+        {
+            Show();
+            if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+            Activate();
+        }
+
+        private void OnWebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
+        {
+            // A message of a type not handled here is left alone.
+            PageMessage message = serializer.Deserialize<PageMessage>(e.WebMessageAsJson);
+            switch (message.Type)
+            {
+            }
+        }
+    }
+
+    /// <summary>
+    /// A web message from the page; only the fields of its type are set.
+    /// </summary>
+    internal sealed class PageMessage
+    {
+        public string Type { get; set; }
+    }
 }

@@ -1,0 +1,90 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BravaLia
+{
+    /// <summary>
+    /// Drives the program's windows on the test thread, as Program.Main prepares them.
+    /// </summary>
+    internal static class Ui
+    {
+        static Ui()
+        {
+            EmbeddedRuntime.Initialize();
+        }
+
+        // Called by each test class's constructor, before any test method that names a WebView2
+        // type is compiled.
+        internal static void Start() { }
+
+        /// <summary>
+        /// The page's messages, one a line, and a writer that collects what the client posts.
+        /// </summary>
+        internal static StringWriter PlayPage(params string[] messages)
+        {
+            Console.SetIn(new StringReader(string.Join("\n", messages)));
+            StringWriter posted = new StringWriter();
+            Console.SetOut(posted);
+            return posted;
+        }
+
+        internal static void Pump(Func<bool> until)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (!until())
+            {
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "timed out");
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>
+        /// Raises a control's protected event method, such as OnMouseDown, as the user's input does.
+        /// </summary>
+        internal static void Raise(Control control, string method, EventArgs e)
+        {
+            typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
+        }
+
+        /// <summary>
+        /// Runs action on the UI thread once a window of type T is open, e.g. inside a modal loop.
+        /// </summary>
+        internal static void WhenOpen<T>(Action<T> action) where T : Form
+        {
+            Timer timer = new Timer();
+            timer.Interval = 50;
+            timer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms)
+                {
+                    if (form is T && form.Visible)
+                    {
+                        timer.Dispose();
+                        action((T)form);
+                        return;
+                    }
+                }
+            };
+            timer.Start();
+        }
+
+        /// <summary>
+        /// Ends the processes whose command line names path; true when there was one.
+        /// </summary>
+        internal static bool Kill(string path)
+        {
+            using (Process pkill = Process.Start("pkill", "-f \"" + path + "\""))
+            {
+                pkill.WaitForExit();
+                return pkill.ExitCode == 0;
+            }
+        }
+    }
+}
