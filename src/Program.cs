@@ -440,6 +440,7 @@ namespace BravaLia
     {
         private readonly WebView2 webView;
         private readonly JavaScriptSerializer serializer = new JavaScriptSerializer();
+        private readonly MessageNotificationWindow notificationWindow;
 
         internal MainForm()
         {
@@ -448,6 +449,8 @@ namespace BravaLia
             webView = new WebView2();
             webView.Dock = DockStyle.Fill;
             Controls.Add(webView);
+            notificationWindow = new MessageNotificationWindow(Icon.ToBitmap());
+            notificationWindow.NotificationClicked += OpenConversation;
         }
 
         protected override async void OnLoad(EventArgs e)
@@ -475,7 +478,27 @@ namespace BravaLia
             PageMessage message = serializer.Deserialize<PageMessage>(e.WebMessageAsJson);
             switch (message.Type)
             {
+                case "notify":
+                    notificationWindow.Present(message.Title, message.Body, message.ConversationId, message.Mentioned, message.MentionAll, Screen.FromControl(this).WorkingArea);
+                    break;
             }
+        }
+
+        private void OpenConversation(long conversationId)
+        {
+            RestoreFromSecondInstance();
+            PostToPage(new { type = "openConversation", conversationId = conversationId });
+        }
+
+        private void PostToPage(object message)
+        {
+            webView.CoreWebView2.PostWebMessageAsJson(serializer.Serialize(message));
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) notificationWindow.Dispose();
+            base.Dispose(disposing);
         }
     }
 
@@ -485,5 +508,10 @@ namespace BravaLia
     internal sealed class PageMessage
     {
         public string Type { get; set; }
+        public string Title { get; set; }
+        public string Body { get; set; }
+        public long ConversationId { get; set; }
+        public bool Mentioned { get; set; }
+        public bool MentionAll { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -51,6 +52,16 @@ namespace BravaLia
         internal static void Raise(Control control, string method, EventArgs e)
         {
             typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
+        }
+
+        /// <summary>
+        /// The text of a control and of all the controls inside it.
+        /// </summary>
+        internal static IEnumerable<string> Texts(Control control)
+        {
+            yield return control.Text;
+            foreach (Control child in control.Controls)
+                foreach (string text in Texts(child)) yield return text;
         }
 
         /// <summary>
