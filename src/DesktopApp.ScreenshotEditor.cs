@@ -15,7 +15,8 @@ internal sealed class ScreenshotEditorOverlay : Form {
         None,
         Pencil,
         Rectangle,
-        Arrow
+        Arrow,
+        Text
     }
 
     private readonly Bitmap screenImage;
@@ -23,6 +24,7 @@ internal sealed class ScreenshotEditorOverlay : Form {
     private readonly Button pencilButton;
     private readonly Button rectangleButton;
     private readonly Button arrowButton;
+    private readonly Button textButton;
     private readonly Button undoButton;
     private readonly Stack<Bitmap> undoHistory;
     private Point selectionStart;
@@ -55,7 +57,7 @@ internal sealed class ScreenshotEditorOverlay : Form {
         BackColor = Color.Black;
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         toolbar = new Panel();
-        toolbar.Size = new Size(398, 44);
+        toolbar.Size = new Size(453, 44);
         toolbar.BackColor = Color.FromArgb(236, 27, 31, 38);
         toolbar.Visible = false;
         toolbar.Padding = new Padding(4);
@@ -63,6 +65,7 @@ internal sealed class ScreenshotEditorOverlay : Form {
         pencilButton = AddToolButton("画笔", "自由绘制");
         rectangleButton = AddToolButton("方框", "绘制方框");
         arrowButton = AddToolButton("箭头", "添加指示箭头");
+        textButton = AddToolButton("文字", "添加文字");
         undoButton = AddToolButton("撤销", "撤销上一步编辑");
         Button copyButton = AddToolButton("复制", "复制到系统剪切板");
         Button cancelButton = AddToolButton("取消", "取消截图");
@@ -70,6 +73,7 @@ internal sealed class ScreenshotEditorOverlay : Form {
         pencilButton.Click += delegate { SetTool(EditorTool.Pencil); };
         rectangleButton.Click += delegate { SetTool(EditorTool.Rectangle); };
         arrowButton.Click += delegate { SetTool(EditorTool.Arrow); };
+        textButton.Click += delegate { SetTool(EditorTool.Text); };
         undoButton.Click += delegate { Undo(); };
         copyButton.Click += delegate { CopySelection(); };
         cancelButton.Click += delegate {
@@ -208,6 +212,11 @@ internal sealed class ScreenshotEditorOverlay : Form {
             Invalidate();
             return;
         }
+        // Text is placed with one click through a modal prompt, at the click point.
+        if (activeTool == EditorTool.Text) {
+            AddTextAnnotation(eventArgs.Location);
+            return;
+        }
         // The None tool ignores presses inside the region, so a bare click there does nothing.
         if (activeTool != EditorTool.Pencil && activeTool != EditorTool.Rectangle && activeTool != EditorTool.Arrow) {
             return;
@@ -326,8 +335,8 @@ internal sealed class ScreenshotEditorOverlay : Form {
         Button button = new Button();
         button.Text = label;
         button.Size = new Size(54, 34);
-        // Buttons are 54 wide on a 55 step, so seven of them end at 4 + 6*55 + 54 = 388. That fits
-        // inside the 398-wide toolbar.
+        // Buttons are 54 wide on a 55 step, so eight of them end at 4 + 7*55 + 54 = 443. That fits
+        // inside the 453-wide toolbar.
         button.Location = new Point(4 + index * 55, 5);
         button.FlatStyle = FlatStyle.Flat;
         button.FlatAppearance.BorderSize = 0;
@@ -349,6 +358,9 @@ internal sealed class ScreenshotEditorOverlay : Form {
             ? Color.FromArgb(78, 92, 111)
             : toolbar.BackColor;
         arrowButton.BackColor = tool == EditorTool.Arrow
+            ? Color.FromArgb(78, 92, 111)
+            : toolbar.BackColor;
+        textButton.BackColor = tool == EditorTool.Text
             ? Color.FromArgb(78, 92, 111)
             : toolbar.BackColor;
         Cursor = tool == EditorTool.None ? Cursors.Cross : Cursors.Cross;
@@ -526,7 +538,7 @@ internal sealed class ScreenshotEditorOverlay : Form {
         }
         // The toolbar is centred under the region. When the region is narrower than the toolbar,
         // it aligns with the region's left edge instead. For example, a region 200 wide gives
-        // (200-398)/2 < 0, which becomes 0.
+        // (200-453)/2 < 0, which becomes 0.
         int left = selection.Left + Math.Max(0, (selection.Width - toolbar.Width) / 2);
         int top = selection.Bottom + 8;
         // With no room below, the toolbar goes above the region. It is then clamped inside the

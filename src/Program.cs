@@ -481,6 +481,35 @@ namespace BravaLia
                 case "notify":
                     notificationWindow.Present(message.Title, message.Body, message.ConversationId, message.Mentioned, message.MentionAll, Screen.FromControl(this).WorkingArea);
                     break;
+                case "screenshot":
+                    CaptureScreenshot();
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Lets the user pick and annotate a region of the whole virtual screen; a region confirmed
+        /// with 完成 goes on the clipboard and to the page's message draft as a PNG data URL.
+        /// </summary>
+        private void CaptureScreenshot()
+        {
+            Rectangle bounds = SystemInformation.VirtualScreen;
+            Bitmap screenImage = new Bitmap(bounds.Width, bounds.Height);
+            using (Graphics graphics = Graphics.FromImage(screenImage))
+                graphics.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
+            // The overlay owns and disposes screenImage. The clipboard keeps the bitmaps it is
+            // given, so they are not disposed here.
+            using (ScreenshotEditorOverlay overlay = new ScreenshotEditorOverlay(screenImage, bounds))
+            {
+                overlay.CopyRequested += Clipboard.SetImage;
+                if (overlay.ShowDialog(this) != DialogResult.OK) return;
+                Bitmap image = overlay.TakeSelectedImage();
+                Clipboard.SetImage(image);
+                using (MemoryStream png = new MemoryStream())
+                {
+                    image.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                    PostToPage(new { type = "screenshot", image = "data:image/png;base64," + Convert.ToBase64String(png.ToArray()) });
+                }
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -52,6 +53,32 @@ namespace BravaLia
         internal static void Raise(Control control, string method, EventArgs e)
         {
             typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
+        }
+
+        /// <summary>
+        /// A left-button drag from one client point to another, as the mouse gives it.
+        /// </summary>
+        internal static void Drag(Control control, Point from, Point to)
+        {
+            Raise(control, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0));
+            Raise(control, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y, 0));
+            Raise(control, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, to.X, to.Y, 0));
+        }
+
+        internal static void Click(Control root, string buttonText)
+        {
+            Find<Button>(root, buttonText).PerformClick();
+        }
+
+        internal static T Find<T>(Control root, string text) where T : Control
+        {
+            foreach (Control child in root.Controls)
+            {
+                if (child is T && child.Text == text) return (T)child;
+                T found = Find<T>(child, text);
+                if (found != null) return found;
+            }
+            return null;
         }
 
         /// <summary>
