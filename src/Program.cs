@@ -484,7 +484,30 @@ namespace BravaLia
                 case "screenshot":
                     CaptureScreenshot();
                     break;
+                case "update":
+                    HandOverToUpdate(message.Url);
+                    break;
             }
+        }
+
+        /// <summary>
+        /// The old executable's side of an update: downloads the new build, starts it with
+        /// --apply-update and closes, so that UpdateBootstrap can copy it over this executable and
+        /// start it again.
+        /// </summary>
+        private async void HandOverToUpdate(string url)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "norleren-update-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string update = Path.Combine(folder, "Norleren.exe");
+            using (WebClient client = new WebClient())
+                await client.DownloadFileTaskAsync(new Uri(url), update);
+            string executable = Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
+            ProcessStartInfo start = new ProcessStartInfo(update, "--apply-update " + Process.GetCurrentProcess().Id + " \"" + executable + "\"");
+            start.UseShellExecute = true;
+            start.WorkingDirectory = folder;
+            Process.Start(start);
+            Close();
         }
 
         /// <summary>
@@ -542,5 +565,6 @@ namespace BravaLia
         public long ConversationId { get; set; }
         public bool Mentioned { get; set; }
         public bool MentionAll { get; set; }
+        public string Url { get; set; }
     }
 }

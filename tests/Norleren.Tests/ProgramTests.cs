@@ -63,11 +63,7 @@ namespace BravaLia
         public void UpdateCopiesItselfOverTheTargetAndStartsIt()
         {
             string program = typeof(UpdateBootstrap).Assembly.Location;
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            foreach (string file in new[] { "Norleren.exe.config", "libkernel32stub.so" })
-                File.Copy(Path.Combine(Path.GetDirectoryName(program), file), Path.Combine(folder, file));
-            string target = Path.Combine(folder, "Norleren.exe");
+            string target = Ui.CopyOfProgram();
             File.WriteAllText(target, "old build");
             int finished;
             using (Process process = Process.Start("true"))

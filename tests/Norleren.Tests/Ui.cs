@@ -114,15 +114,28 @@ namespace BravaLia
         }
 
         /// <summary>
-        /// Ends the processes whose command line names path; true when there was one.
+        /// Ends the Norleren started from path, as Mono runs it; true when there was one.
         /// </summary>
         internal static bool Kill(string path)
         {
-            using (Process pkill = Process.Start("pkill", "-f \"" + path + "\""))
+            using (Process pkill = Process.Start("pkill", "-f \"mono[^ ]* " + path + "$\""))
             {
                 pkill.WaitForExit();
                 return pkill.ExitCode == 0;
             }
+        }
+
+        /// <summary>
+        /// A new folder holding a copy of the built program, ready to start.
+        /// </summary>
+        internal static string CopyOfProgram()
+        {
+            string built = Path.GetDirectoryName(typeof(UpdateBootstrap).Assembly.Location);
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string file in new[] { "Norleren.exe", "Norleren.exe.config", "libkernel32stub.so" })
+                File.Copy(Path.Combine(built, file), Path.Combine(folder, file));
+            return Path.Combine(folder, "Norleren.exe");
         }
     }
 }
