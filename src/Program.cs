@@ -520,8 +520,8 @@ namespace BravaLia
             Bitmap screenImage = new Bitmap(bounds.Width, bounds.Height);
             using (Graphics graphics = Graphics.FromImage(screenImage))
                 graphics.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
-            // The overlay owns and disposes screenImage. The clipboard keeps the bitmaps it is
-            // given, so they are not disposed here.
+            // The overlay owns and disposes screenImage. Bitmaps handed to the clipboard are left
+            // to it, not disposed here.
             using (ScreenshotEditorOverlay overlay = new ScreenshotEditorOverlay(screenImage, bounds))
             {
                 overlay.CopyRequested += Clipboard.SetImage;
