@@ -24,7 +24,8 @@ namespace BravaLia
             {
                 form.Show();
                 Ui.Pump(() => (toast = Application.OpenForms.OfType<MessageNotificationWindow>().FirstOrDefault(w => w.Visible)) != null);
-                Label title = toast.Controls[0].Controls.OfType<Label>().Single(label => label.Text == "Design team");
+                Label title = Ui.Find<Label>(toast, "Design team");
+                Assert.NotNull(title);
                 Assert.Contains("Lunch?", Ui.Texts(toast));
                 form.Hide();
 
