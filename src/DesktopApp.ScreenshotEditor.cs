@@ -345,6 +345,7 @@ internal sealed class ScreenshotEditorOverlay : Form {
         button.Cursor = Cursors.Hand;
         ToolTip toolTip = new ToolTip();
         toolTip.SetToolTip(button, tip);
+        button.Disposed += delegate { toolTip.Dispose(); };
         toolbar.Controls.Add(button);
         return button;
     }

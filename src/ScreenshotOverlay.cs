@@ -366,6 +366,7 @@ namespace BravaLia
                 {
                     screenImage.Dispose();
                 }
+                tooltips.Dispose();
             }
             base.Dispose(disposing);
         }
@@ -384,7 +385,9 @@ namespace BravaLia
             button.BackColor = Color.FromArgb(45, 47, 54);
             button.ForeColor = Color.White;
             button.Cursor = Cursors.Hand;
-            button.Font = new Font("Microsoft YaHei UI", 9f);
+            var font = new Font("Microsoft YaHei UI", 9f);
+            button.Font = font;
+            button.Disposed += (sender, eventArgs) => font.Dispose();
             // Buttons are left out of the Tab order. Keyboard handling stays with the form.
             button.TabStop = false;
             if (!String.IsNullOrWhiteSpace(tooltip))
