@@ -256,8 +256,7 @@ namespace BravaLia
             {
                 // An identical file is left untouched, which avoids writing to a DLL that may
                 // still be loaded; only a differing file is rewritten.
-                byte[] existing = File.ReadAllBytes(output);
-                if (BytesEqual(existing, bytes)) return;
+                if (BytesEqual(File.ReadAllBytes(output), bytes)) return;
             }
             File.WriteAllBytes(output, bytes);
         }

@@ -397,13 +397,11 @@ internal sealed class ScreenshotEditorOverlay : Form {
     }
 
     private void DrawPencil(Point from, Point to) {
-        Point image1 = ToImagePoint(from);
-        Point image2 = ToImagePoint(to);
         using (Graphics graphics = Graphics.FromImage(selectedImage))
         using (Pen pen = new Pen(Color.FromArgb(238, 234, 78, 92), 4f)) {
             pen.StartCap = LineCap.Round;
             pen.EndCap = LineCap.Round;
-            graphics.DrawLine(pen, image1, image2);
+            graphics.DrawLine(pen, ToImagePoint(from), ToImagePoint(to));
         }
     }
 
@@ -428,10 +426,8 @@ internal sealed class ScreenshotEditorOverlay : Form {
     }
 
     private void DrawArrowAnnotation(Point from, Point to) {
-        Point image1 = ToImagePoint(from);
-        Point image2 = ToImagePoint(to);
         using (Graphics graphics = Graphics.FromImage(selectedImage)) {
-            DrawArrow(graphics, image1, image2, Color.FromArgb(238, 234, 78, 92), 4f);
+            DrawArrow(graphics, ToImagePoint(from), ToImagePoint(to), Color.FromArgb(238, 234, 78, 92), 4f);
         }
     }
 
