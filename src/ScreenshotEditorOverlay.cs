@@ -340,7 +340,7 @@ internal sealed class ScreenshotEditorOverlay : Form {
         button.Location = new Point(4 + index * 55, 5);
         button.FlatStyle = FlatStyle.Flat;
         button.FlatAppearance.BorderSize = 0;
-        button.BackColor = Color.FromArgb(236, 27, 31, 38);
+        button.BackColor = toolbar.BackColor;
         button.ForeColor = Color.White;
         button.Cursor = Cursors.Hand;
         ToolTip toolTip = new ToolTip();
@@ -364,7 +364,7 @@ internal sealed class ScreenshotEditorOverlay : Form {
         textButton.BackColor = tool == EditorTool.Text
             ? Color.FromArgb(78, 92, 111)
             : toolbar.BackColor;
-        Cursor = tool == EditorTool.None ? Cursors.Cross : Cursors.Cross;
+        Cursor = Cursors.Cross;
     }
 
     private Bitmap CropSelection(Rectangle area) {
